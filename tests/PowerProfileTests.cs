@@ -9,12 +9,16 @@ public class PowerProfileTests : IDisposable
     readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
     readonly string state;
 
+    static PowerProfileTests()
+    {
+        string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
+        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
     public PowerProfileTests()
     {
         Directory.CreateDirectory(folder);
         state = Path.Combine(folder, "cards.csv");
-        string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
-        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("NVIDIA_SMI_STATE", state);
     }
 
