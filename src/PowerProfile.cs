@@ -2,11 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Globalization;
-using System.Runtime.CompilerServices;
-using System.Net.Http;
-using System.Windows;
-using System.Windows.Controls;
-using System.Web.Script.Serialization;
 internal sealed class PowerProfile {
     public readonly string Uuid;
     public readonly int Baseline;
@@ -15,11 +10,11 @@ internal sealed class PowerProfile {
     int? original;
     int? last;
     public int Current { get; private set; }
-    static readonly System.Globalization.CultureInfo CI = System.Globalization.CultureInfo.InvariantCulture;
+    static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
     static int Watts(string text) {
         double value;
         // Unparsable, zero, negative or NaN text all become 0, meaning "not reported".
-        if (!double.TryParse(text, System.Globalization.NumberStyles.Float, CI, out value) || !(value > 0)) return 0;
+        if (!double.TryParse(text, NumberStyles.Float, Invariant, out value) || !(value > 0)) return 0;
         return (int)Math.Round(value);
     }
     public PowerProfile(string id, string current, string rated, string minimum, string maximum) {
@@ -47,7 +42,7 @@ internal sealed class PowerProfile {
         }
     }
     int Read() {
-        return (int)Math.Round(double.Parse(Smi("--query-gpu=power.limit --format=csv,noheader,nounits"), CI));
+        return (int)Math.Round(double.Parse(Smi("--query-gpu=power.limit --format=csv,noheader,nounits"), Invariant));
     }
     public void Apply(int percent) {
         var target = Target(percent);
@@ -60,7 +55,7 @@ internal sealed class PowerProfile {
         // On a first call with -1, the limit already in force is adopted and nothing is written.
         if (!original.HasValue && percent == -1) target = current;
         if (current != target) {
-            Smi("-pl " + target.ToString(CI));
+            Smi("-pl " + target.ToString(Invariant));
             if (!original.HasValue) original = current;
             last = target;
             // `last` is set before the read-back so that Restore still acts if the check fails.
@@ -74,7 +69,7 @@ internal sealed class PowerProfile {
             // Restores only while the limit still equals the one set here, leaving another
             // program's change alone.
             if (original.HasValue && last != original && Read() == last) {
-                Smi("-pl " + original.Value.ToString(CI));
+                Smi("-pl " + original.Value.ToString(Invariant));
                 Current = Read();
             }
         } finally { original = last = null; }
