@@ -284,7 +284,7 @@ internal class DesktopMiner
     {
         try
         {
-            string value = await Task.Run(delegate
+            string output = await Task.Run(delegate
             {
                 using (Process p = Process.Start(Hidden("nvidia-smi.exe",
                         "--query-gpu=uuid,name,power.limit,power.default_limit,power.min_limit,power.max_limit " +
@@ -296,16 +296,16 @@ internal class DesktopMiner
                 }
             });
             ComboBox box = View<ComboBox>("Gpu");
-            foreach (string row in value.Split(new[] { '\n' }))
+            foreach (string row in output.Split('\n'))
             {
-                string[] item = row.Trim().Split(new[] { ',' });
+                string[] fields = row.Trim().Split(',');
                 // Only rows with all six queried fields and a GPU-UUID first field are used. Blank
                 // trailing lines and malformed rows are skipped.
-                if (item.Length != 6 || !Regex.IsMatch(item[0].Trim(), "^GPU-[a-fA-F0-9-]+$")) continue;
-                ids.Add(item[0].Trim()); models.Add(item[1].Trim());
-                profiles.Add(new PowerProfile(item[0].Trim(), item[2].Trim(), item[3].Trim(),
-                                              item[4].Trim(), item[5].Trim()));
-                box.Items.Add(item[1].Trim());
+                if (fields.Length != 6 || !Regex.IsMatch(fields[0].Trim(), "^GPU-[a-fA-F0-9-]+$")) continue;
+                ids.Add(fields[0].Trim()); models.Add(fields[1].Trim());
+                profiles.Add(new PowerProfile(fields[0].Trim(), fields[2].Trim(), fields[3].Trim(),
+                                              fields[4].Trim(), fields[5].Trim()));
+                box.Items.Add(fields[1].Trim());
             }
             // No usable card falls through to the driver message in the catch below.
             if (ids.Count == 0) throw new Exception();
@@ -337,12 +337,11 @@ internal class DesktopMiner
         {
             // The WSL path conversion can block for up to 15 seconds, so it runs off the UI
             // thread.
-            string windowsPath = await Task.Run(new Func<string>(InstalledMinerPath));
+            string minerPath = await Task.Run(new Func<string>(InstalledMinerPath));
             starting = false;
             // The window was closed while the path conversion ran. Close now, before any mutex,
             // power change or process exists.
             if (closing) { win.Close(); return; }
-            string minerPath = windowsPath;
             string arguments = Ubuntu + "python3 -B -u \"" + minerPath + "\" --stop-on-stdin-eof --wallet " + wallet +
                 " --worker " + worker + " --gpu " + ids[gpu] + " --max-temp 70";
             bool firstOwner;
@@ -357,8 +356,8 @@ internal class DesktopMiner
             active.Apply(Percent()); applied = Percent(); Preview();
             // The miner gets the higher of the baseline and the limit just applied, as its own
             // --max-watts ceiling. The flag is left off when neither is positive.
-            int restoreWatts = Math.Max(active.Baseline, active.Current);
-            if (restoreWatts > 0) arguments += " --max-watts " + restoreWatts;
+            int maxWatts = Math.Max(active.Baseline, active.Current);
+            if (maxWatts > 0) arguments += " --max-watts " + maxWatts;
             ProcessStartInfo start = Hidden("wsl.exe", arguments);
             start.RedirectStandardInput = true;
             start.StandardOutputEncoding = start.StandardErrorEncoding = Encoding.UTF8;
@@ -393,7 +392,7 @@ internal class DesktopMiner
             else Status("启动失败", "请检查 WSL2、Ubuntu-24.04 和 NVIDIA 驱动。上方状态和运行记录可用于排查。");
             if (closing) win.Close();
         }
-        catch (Exception first)
+        catch (Exception error)
         {
             // Startup failed after the process object was created. Signal EOF and wait for it to
             // exit before the power limit is released.
@@ -410,7 +409,7 @@ internal class DesktopMiner
             starting = false; miner = null; ReleasePower(); EnableInputs(true);
             View<Button>("Action").Content = "开始挖矿";
             View<Button>("Action").IsEnabled = true; ResetStats();
-            Status("启动失败", "无法启动矿工：" + first.Message);
+            Status("启动失败", "无法启动矿工：" + error.Message);
             if (closing) win.Close();
         }
     }
@@ -441,15 +440,15 @@ internal class DesktopMiner
             {
                 try
                 {
-                    Dictionary<string, object> d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line);
-                    double hps = Convert.ToDouble(d["hps"]);
+                    Dictionary<string, object> stats = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line);
+                    double hps = Convert.ToDouble(stats["hps"]);
                     // For example, 1234567 H/s shows as "1.23 MH/s", and 56700 shows as "56.7
                     // kH/s".
                     Label("Rate", hps >= 1000000 ? (hps / 1000000).ToString("0.00") + " MH/s"
                                                  : (hps / 1000).ToString("0.0") + " kH/s");
-                    Label("Temp", d["temp"] + " °C");
-                    Label("Shares", d["accepted"].ToString());
-                    Label("Height", "当前区块  #" + d["height"]);
+                    Label("Temp", stats["temp"] + " °C");
+                    Label("Shares", stats["accepted"].ToString());
+                    Label("Height", "当前区块  #" + stats["height"]);
                     sample = DateTime.Now;
                     Status("挖矿中", "已接收主网任务，矿池回执和算力约每 5 秒更新。");
                 }
