@@ -160,8 +160,7 @@ internal class DesktopMiner
 
     private void EnableInputs(bool enabled)
     {
-        string[] ids = { "Wallet", "Worker", "Gpu" };
-        foreach (string id in ids) View<Control>(id).IsEnabled = enabled;
+        foreach (string id in new[] { "Wallet", "Worker", "Gpu" }) View<Control>(id).IsEnabled = enabled;
     }
 
     private string InstalledMinerPath()
@@ -337,7 +336,7 @@ internal class DesktopMiner
         {
             // The WSL path conversion can block for up to 15 seconds, so it runs off the UI
             // thread.
-            string minerPath = await Task.Run(new Func<string>(InstalledMinerPath));
+            string minerPath = await Task.Run(InstalledMinerPath);
             starting = false;
             // The window was closed while the path conversion ran. Close now, before any mutex,
             // power change or process exists.
@@ -377,7 +376,7 @@ internal class DesktopMiner
             process.BeginErrorReadLine();
             Save();
             // Wait off the UI thread. Output keeps arriving through Post until the exit.
-            await Task.Run(new Action(process.WaitForExit));
+            await Task.Run(process.WaitForExit);
             int code = process.ExitCode;
             miner = null;
             process.Dispose();
@@ -401,7 +400,7 @@ internal class DesktopMiner
                 try
                 {
                     process.StandardInput.Close();
-                    await Task.Run(new Action(process.WaitForExit));
+                    await Task.Run(process.WaitForExit);
                 }
                 catch (InvalidOperationException) { } catch (IOException) { }
                 process.Dispose();
@@ -517,7 +516,7 @@ internal class DesktopMiner
         metricsTimer.Interval = TimeSpan.FromMilliseconds(650);
         // Each edit bumps metricsVersion, so any lookups still in flight discard their results. It
         // also restarts a 650 ms debounce before the next query.
-        View<TextBox>("Wallet").TextChanged += new TextChangedEventHandler(delegate
+        View<TextBox>("Wallet").TextChanged += delegate
         {
             metricsVersion++;
             foreach (string id in new[] { "WalletBalance", "PoolPaid", "PoolPending" })
@@ -527,8 +526,8 @@ internal class DesktopMiner
             metricsTimer.Stop();
             metricsTimer.Interval = TimeSpan.FromMilliseconds(650);
             metricsTimer.Start();
-        });
-        metricsTimer.Tick += new EventHandler(async delegate
+        };
+        metricsTimer.Tick += async delegate
         {
             metricsTimer.Stop(); int version = metricsVersion;
             string address = View<TextBox>("Wallet").Text.Trim();
@@ -543,8 +542,8 @@ internal class DesktopMiner
                 // newer edit has already restarted the timer itself.
                 if (version == metricsVersion) { metricsTimer.Interval = TimeSpan.FromSeconds(30); metricsTimer.Start(); }
             }
-        });
-        win.Closed += new EventHandler(delegate { metricsVersion++; metricsTimer.Stop(); });
+        };
+        win.Closed += delegate { metricsVersion++; metricsTimer.Stop(); };
         metricsTimer.Start();
     }
 
