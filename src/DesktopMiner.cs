@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -130,7 +132,7 @@ internal class DesktopMiner
         };
         SetupWalletMetrics();
         win.Loaded += delegate { Detect(); };
-        win.Closing += delegate(object s, System.ComponentModel.CancelEventArgs e)
+        win.Closing += delegate(object s, CancelEventArgs e)
         {
             // Closing is cancelled while a miner is starting or running. closing makes Start call
             // win.Close again once the process has exited and the power limit is restored.
@@ -503,7 +505,7 @@ internal class DesktopMiner
             { UseShellExecute = true });
             Label("WalletHelp", "已请求打开浏览器。若未弹出，请复制下方网址。");
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (Win32Exception)
         {
             Label("WalletHelp", "未能启动浏览器，请复制下方网址到浏览器打开。");
         }
@@ -556,12 +558,12 @@ internal class DesktopMiner
     /// NumberStyles.None accepts only digits: no sign, separator or decimal point. A non-string
     /// value fails the cast.
     /// </summary>
-    private static decimal Atoms(object value) { return decimal.Parse((string)value, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture); }
+    private static decimal Atoms(object value) { return decimal.Parse((string)value, NumberStyles.None, CultureInfo.InvariantCulture); }
     /// <summary>
     /// Amounts have 12 decimals, so 1500000000000 atoms shows as "1.5". Trailing zeros are dropped
     /// and thousands are comma-grouped.
     /// </summary>
-    private static string Coins(decimal atoms) { return (atoms / 1000000000000m).ToString("#,0.############", System.Globalization.CultureInfo.InvariantCulture); }
+    private static string Coins(decimal atoms) { return (atoms / 1000000000000m).ToString("#,0.############", CultureInfo.InvariantCulture); }
 
     private async Task ReadFunds(string address, int version)
     {
